@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -14,7 +15,7 @@ public class InstrumentTests
     // A line "mN" of 36 reflectance values, rising by step from start.
     private static string Condition(int condition, double start, double step = 0)
     {
-        return "m" + condition + " " + string.Join(" ", Enumerable.Range(0, 36).Select(i => (start + i * step).ToString("R")));
+        return "m" + condition + " " + string.Join(" ", Enumerable.Range(0, 36).Select(i => (start + i * step).ToString(CultureInfo.InvariantCulture)));
     }
 
     // A found and opened instrument over the given patches (three lines each).
