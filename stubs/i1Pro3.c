@@ -81,9 +81,14 @@ static int fail(int result, const char *text)
     return result;
 }
 
+static int known(void *devHndl)
+{
+    return found && devHndl == devices[0];
+}
+
 static int check(void *devHndl, int mustBeOpen)
 {
-    if (!found || devHndl != devices[0])
+    if (!known(devHndl))
         return fail(e3InvalidDeviceHandle, "Invalid device handle");
     if (mustBeOpen && !opened)
         return fail(e3DeviceNotOpen, "Device not open");
@@ -133,7 +138,7 @@ int I1PRO3_GetDevices(void ***deviceCollection, unsigned *count)
 
 int I1PRO3_GetConnectionStatus(void *devHndl)
 {
-    if (!found || devHndl != devices[0])
+    if (!known(devHndl))
         return e3InvalidConnectionHandle;
     return opened ? e3Open : e3Closed;
 }
