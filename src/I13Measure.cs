@@ -431,15 +431,20 @@ namespace I13
 
                         // The result index selects which illumination condition GetSpectrum
                         // returns, so it has to be set before each read. All three conditions are
-                        // read for every patch.
+                        // read for every patch, and the first error ends the reading.
                         result = I1PRO3_SetOption(this._deviceHandle, I1PRO3_RESULT_INDEX_KEY, I1PRO3_ILLUMINATION_CONDITION_M0);
-                        result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m0, column);
+                        if (result == I1PRO3_ResultType.e3NoError) result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m0, column);
 
-                        result = I1PRO3_SetOption(this._deviceHandle, I1PRO3_RESULT_INDEX_KEY, I1PRO3_ILLUMINATION_CONDITION_M1);
-                        result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m1, column);
+                        if (result == I1PRO3_ResultType.e3NoError) result = I1PRO3_SetOption(this._deviceHandle, I1PRO3_RESULT_INDEX_KEY, I1PRO3_ILLUMINATION_CONDITION_M1);
+                        if (result == I1PRO3_ResultType.e3NoError) result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m1, column);
 
-                        result = I1PRO3_SetOption(this._deviceHandle, I1PRO3_RESULT_INDEX_KEY, I1PRO3_ILLUMINATION_CONDITION_M2);
-                        result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m2, column);
+                        if (result == I1PRO3_ResultType.e3NoError) result = I1PRO3_SetOption(this._deviceHandle, I1PRO3_RESULT_INDEX_KEY, I1PRO3_ILLUMINATION_CONDITION_M2);
+                        if (result == I1PRO3_ResultType.e3NoError) result = I1PRO3_GetSpectrum(this._deviceHandle, i1pro_spectrum_m2, column);
+
+                        if (result != I1PRO3_ResultType.e3NoError)
+                        {
+                            return result;
+                        }
 
                         result_wrapper.SetSpectrumResults(
                             0,

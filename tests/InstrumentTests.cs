@@ -101,6 +101,8 @@ public class InstrumentTests
     public void FailsWhenThePatchCountDiffers()
     {
         Assert.Equal(I1PRO3_ResultType.e3StripRecognitionFailed, Measure(Open(Grey.Concat(Ramp).ToArray()), "m1", true, 3));
+        // An instrument without M1 results fails their reading, which a later M2 read must not hide.
+        Assert.Equal(I1PRO3_ResultType.e3InvalidArgument, Measure(Open(Grey[0], Grey[2]), "m2", true, 1));
     }
 
     [Fact]
