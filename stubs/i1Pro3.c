@@ -7,9 +7,9 @@
  * what lies under the instrument. It holds a line "serial <text>", then for each patch in order
  * three lines "m0 ...", "m1 ...", "m2 ...", each with 36 reflectance values (380 to 730 nm, every
  * 10 nm) under the M0, M1 and M2 illumination conditions; reading a condition that no line names
- * fails. The button is pressed when the event
- * handler is registered while the instrument is open, and again after each measurement. Setting
- * the indicator LED prints its value to standard error. It computes no colour.
+ * fails. The button is pressed when the event handler is registered while the instrument is open,
+ * and again after each measurement. Setting the indicator LED prints its value to standard error.
+ * It computes no colour.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -220,10 +220,11 @@ unsigned I1PRO3_GetNumberOfAvailableSamples(void *devHndl)
 
 int I1PRO3_GetSpectrum(void *devHndl, float *spectrum, int index)
 {
-    int condition = condition_of(option("ResultIndex")), result = check(devHndl, 1);
+    const char *resultIndex = option("ResultIndex");
+    int condition = condition_of(resultIndex), result = check(devHndl, 1);
     if (result != e3NoError)
         return result;
-    if (index < 0 || (unsigned)index >= sample_count || condition < 0 || !strstr(result_indexes, option("ResultIndex")))
+    if (index < 0 || (unsigned)index >= sample_count || condition < 0 || !strstr(result_indexes, resultIndex))
         return fail(e3InvalidArgument, "Invalid argument");
     memcpy(spectrum, patches[index][condition], sizeof patches[index][0]);
     return e3NoError;
