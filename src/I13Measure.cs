@@ -452,7 +452,7 @@ namespace I13
                             Array.ConvertAll(i1pro_spectrum_m1, delegate(float f) { return (double)f; }),
                             Array.ConvertAll(i1pro_spectrum_m2, delegate(float f) { return (double)f; }));
 
-                        this._spectrum[column] = Array.ConvertAll(result_wrapper.GetSpectrum(0), delegate(double f) { return (float)f; }); ;
+                        this._spectrum[column] = Array.ConvertAll(result_wrapper.GetSpectrum(0), delegate(double f) { return (float)f; });
                         // This holds the Lab values from GetLab. Both assignments replace the
                         // buffers allocated by InitDevice.
                         _tristimulus[column] = Array.ConvertAll(result_wrapper.GetLab(0, 0), delegate(double f) { return (float)f; });
@@ -487,7 +487,7 @@ namespace I13
         {
             if (column < 0 || column >= _patches)
             {
-                throw new ArgumentOutOfRangeException(); ;
+                throw new ArgumentOutOfRangeException();
             }
             return _spectrum[column];
         }
@@ -496,7 +496,7 @@ namespace I13
         {
             if (column < 0 || column >= _patches)
             {
-                throw new ArgumentOutOfRangeException(); ;
+                throw new ArgumentOutOfRangeException();
             }
             return this._tristimulus[column];
         }
