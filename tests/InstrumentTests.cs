@@ -98,7 +98,7 @@ public class InstrumentTests
     }
 
     [Fact]
-    public void FailsWhenThePatchCountDiffers()
+    public void FailsOnADifferentPatchCountOrAMissingCondition()
     {
         Assert.Equal(I1PRO3_ResultType.e3StripRecognitionFailed, Measure(Open(Grey.Concat(Ramp).ToArray()), "m1", true, 3));
         // An instrument without M1 results fails their reading, which a later M2 read must not hide.
